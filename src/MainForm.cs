@@ -65,6 +65,7 @@ namespace ObleRio.SirrSkaneri
             Ky.StyleGrid(_grid);
             _grid.Dock = DockStyle.Fill; _grid.ReadOnly = true; _grid.MultiSelect = false;
             foreach (var c in Cols) _grid.Columns.Add(c, c);
+            foreach (DataGridViewColumn c in _grid.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
             int[] w = { 230, 60, 190, 90, 300 };
             for (int i = 0; i < w.Length; i++) _grid.Columns[i].Width = w[i];
             _grid.Columns[4].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
@@ -77,7 +78,7 @@ namespace ObleRio.SirrSkaneri
                 {
                     string r = _hits[e.RowIndex].Risk;
                     // The risk colour is read from _hits by row index, which holds because Render
-                    // adds rows in _hits order and sorting is not set up here.
+                    // adds rows in _hits order and sorting is turned off above.
                     e.CellStyle.ForeColor = r == "Yüksək" ? Ky.Red : r == "Orta" ? Color.FromArgb(180, 107, 0) : Ky.Green;
                     e.CellStyle.Font = Ky.UiBold;
                 }
