@@ -214,7 +214,8 @@ namespace ObleRio.SirrSkaneri.Tests
             Grid.CellFormatting += (s, e) => { if (e.ColumnIndex == 3) risk = e.CellStyle.ForeColor; };
             foreach (DataGridViewRow r in Grid.Rows)
             {
-                var v = r.Cells[3].FormattedValue;
+                risk = Color.Empty;
+                Assert.NotNull(r.Cells[3].FormattedValue);
                 Assert.Equal((string)r.Cells[3].Value == "Yüksək" ? Ky.Red : Color.FromArgb(180, 107, 0), risk);
             }
         }
