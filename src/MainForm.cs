@@ -119,9 +119,10 @@ namespace ObleRio.SirrSkaneri
         {
             var hits = new List<Hit>();
             IEnumerable<string> files;
-            // Enumeration is materialised here so that an access error while walking the tree is
-            // caught; any such failure yields an empty result rather than a partial one.
-            try { files = Directory.EnumerateFiles(dir, "*.*", SearchOption.AllDirectories).Where(f => Exts.Contains(Path.GetExtension(f))).ToList(); }
+            // Enumeration is materialised here so that an error while walking the tree is caught;
+            // folders that cannot be read are skipped by EnumerateFiles, other failures yield an
+            // empty result.
+            try { files = EnumerateFiles(dir).Where(f => Exts.Contains(Path.GetExtension(f))).ToList(); }
             catch { return hits; }
             foreach (var f in files)
             {
@@ -160,6 +161,13 @@ namespace ObleRio.SirrSkaneri
                 }
             }
             return hits;
+        }
+
+        private static IEnumerable<string> EnumerateFiles(string dir)
+        {
+            // A folder without read access is skipped so that the rest of the tree is still scanned.
+            try { return Directory.GetFiles(dir).Concat(Directory.GetDirectories(dir).SelectMany(EnumerateFiles)); }
+            catch (UnauthorizedAccessException) { return Enumerable.Empty<string>(); }
         }
 
         private static string[] ReadLines(string f)

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -157,11 +158,20 @@ namespace ObleRio.SirrSkaneri.Tests
             Assert.Equal(_tmp, All<TextBox>(_form).Single().Text);
         }
 
+        [DllImport("libc")] private static extern int chmod(string path, int mode);
+        [DllImport("libc")] private static extern int seteuid(int euid);
+
         [Fact]
         public void ScanListsMaskedHitsWithSummary()
         {
             Write("config/baza.ini", "[db]\npassword=Secret123\n");
-            Assert.Equal(new[] { new[] { "config/baza.ini", "2", "Parol", "Yüksək", "password=Se******3" } }, Scan(_tmp));
+            // A subfolder without read access is skipped; root reads every folder, so there the
+            // scan runs with nobody's rights.
+            Write("gizli/a.ini", "token=abcdef123456\n");
+            chmod(Path.Combine(_tmp, "gizli"), 0);
+            seteuid(65534);
+            try { Assert.Equal(new[] { new[] { "config/baza.ini", "2", "Parol", "Yüksək", "password=Se******3" } }, Scan(_tmp)); }
+            finally { seteuid(0); chmod(Path.Combine(_tmp, "gizli"), Convert.ToInt32("755", 8)); }
             Assert.Equal("1 tapıntı · 1 yüksək risk · 1 fayl", Summary);
             Assert.Equal("1 potensial sirr tapıldı · " + _tmp, _form.Status);
         }
